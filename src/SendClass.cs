@@ -1,0 +1,129 @@
+using System;
+using System.Net.Http;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Twilio;
+using Twilio.Types;
+using System.Collections.Generic;
+
+namespace SysaNia
+{
+    public class SendClass : ApplicationContext
+    {
+        public SendClass()
+        {
+            // The constructor never returns normally: it blocks on the send and ends the process
+            // with the send's result as the exit code.
+            Environment.Exit(HttpGetAsync().GetAwaiter().GetResult());
+        }
+
+        /// <summary>
+        /// Returns 0 unless the provider confirms the send; for suppliers 2 and 3 the provider's
+        /// response body, parsed as an integer, becomes the exit code.
+        /// </summary>
+        public static async System.Threading.Tasks.Task<int> HttpGetAsync()
+        {
+            // =============== get the connection details from the registry ==========================
+            RegistryKey kg = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32).OpenSubKey(@"Software\Norvarix\Kalut-Kfula\ZenmetorSys", true);
+            // Every value except Supplier must exist in the key; a missing one makes GetValue
+            // return null and ToString throw.
+            string MainUrl = kg.GetValue("MainUrl").ToString();
+            string SiteUrl = kg.GetValue("SiteUrl").ToString();
+            string UserName = kg.GetValue("UserName").ToString();
+            string PassWord = kg.GetValue("PassWord").ToString();
+            string SenderCell = kg.GetValue("SenderCell").ToString();
+            string CellPhone = kg.GetValue("CellPhone").ToString();
+            string Message = kg.GetValue("Message").ToString();
+            string AccountNo = kg.GetValue("AccountNo").ToString();
+            // A missing Supplier converts to 0, which matches no case, so the method returns 0
+            // without sending.
+            int Supplier = Convert.ToInt32(kg.GetValue("Supplier"));
+            kg.Close();
+            int returnint = 0;
+
+            // =============== send the message ==========================
+            string Url = "";
+            string result_string = null;
+            switch (Supplier)
+            {
+                case 2:
+                    // Values are appended unencoded, so a message with spaces, '&' or '#' reaches
+                    // the server altered or split.
+                    Url = MainUrl + SiteUrl + "?UserName=" + UserName + "&ApiToken=" + PassWord + "&SenderCellNumber=" + SenderCell;
+                    Url = Url + "&CellNumber=" + CellPhone + "&MessageString=" + Message;
+                    using (var httpClient = new HttpClient())
+                    {
+                        using (var response = await httpClient.GetAsync(Url))
+                        {
+                            if (response.IsSuccessStatusCode)
+                            {
+                                string apiResponse = await response.Content.ReadAsStringAsync();
+                                result_string = apiResponse;
+                            }
+                        }
+                    }
+                    // A failed status leaves result_string null, which Convert.ToInt32 turns into
+                    // 0; a non-numeric body throws FormatException instead.
+                    returnint = Convert.ToInt32(result_string);
+                    break;
+                //  BulkSMS.com
+                case 3:
+                    Url = "https://" + MainUrl + SiteUrl;
+                    // OR-ing keeps any protocols already enabled while adding TLS 1.2 for the
+                    // HTTPS post.
+                    System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+                    var values =
+                        new List<KeyValuePair<string, string>>
+                        {
+                            new KeyValuePair<string, string>("account", AccountNo),
+                            new KeyValuePair<string, string>("user", UserName),
+                            new KeyValuePair<string, string>("pass", PassWord),
+                            new KeyValuePair<string, string>("from", SenderCell),
+                            new KeyValuePair<string, string>("to", CellPhone),
+                            new KeyValuePair<string, string>("text", Message),
+                            new KeyValuePair<string, string>("port", "BULKSMS")
+                        };
+
+                    using (var content = new FormUrlEncodedContent(values))
+                    {
+                        using (var httpClient = new HttpClient())
+                        {
+                            using (var response = await httpClient.PostAsync(Url, content))
+                            {
+                                if (response.IsSuccessStatusCode)
+                                {
+                                    string apiResponse = await response.Content.ReadAsStringAsync();
+                                    result_string = apiResponse;
+                                }
+                            }
+                        }
+                    }
+                    // Same rule as supplier 2: no success status gives 0, a non-numeric body
+                    // throws.
+                    returnint = Convert.ToInt32(result_string);
+                    break;
+                // Twilio.com
+                case 4:
+                    var accountSid = UserName;
+                    var authToken = PassWord;
+                    System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;    // Twilio insists on TLS1.2
+                    TwilioClient.Init(accountSid, authToken);
+                    string result = Message;
+                    var senderphonenumber = new PhoneNumber(SenderCell);
+                    var message = Twilio.Rest.Api.V2010.Account.MessageResource.CreateAsync(
+                        to: new PhoneNumber(CellPhone),
+                        from: senderphonenumber,
+                        body: result);
+
+                    // Result blocks until the Twilio call completes; only a "queued" status counts
+                    // as success, any other status leaves 0.
+                    if (message.Result.Status.ToString() == "queued")
+                    {
+                        returnint = 1;
+                    }
+                    break;
+            }
+            return returnint;
+        }
+    }
+}
