@@ -47,10 +47,8 @@ namespace SysaNia
             switch (Supplier)
             {
                 case 2:
-                    // Values are appended unencoded, so a message with spaces, '&' or '#' reaches
-                    // the server altered or split.
-                    Url = MainUrl + SiteUrl + "?UserName=" + UserName + "&ApiToken=" + PassWord + "&SenderCellNumber=" + SenderCell;
-                    Url = Url + "&CellNumber=" + CellPhone + "&MessageString=" + Message;
+                    Url = MainUrl + SiteUrl + "?UserName=" + Uri.EscapeDataString(UserName) + "&ApiToken=" + Uri.EscapeDataString(PassWord) + "&SenderCellNumber=" + Uri.EscapeDataString(SenderCell);
+                    Url = Url + "&CellNumber=" + Uri.EscapeDataString(CellPhone) + "&MessageString=" + Uri.EscapeDataString(Message);
                     using (var httpClient = new HttpClient())
                     {
                         using (var response = await httpClient.GetAsync(Url))

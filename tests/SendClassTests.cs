@@ -72,8 +72,8 @@ namespace SysaNia
         [Fact]
         public void Supplier2SendsByGetAndEndsWithTheProvidersNumber()
         {
-            Assert.Equal(Sent() + 1, Send(2, Http, "15550002", "Hello"));
-            AssertLastSent("15550002", "Hello");
+            Assert.Equal(Sent() + 1, Send(2, Http, "+15550002", "Hello & bye #1"));
+            AssertLastSent("+15550002", "Hello & bye #1");
         }
 
         [Fact]
