@@ -36,17 +36,18 @@ class Gateway(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
+    def reply(self, number):
+        self.answer(400, "refused") if number is None else self.answer(200, str(number))
+
     def do_GET(self):
         q = {k: v[0] for k, v in parse_qs(urlsplit(self.path).query).items()}
-        number = store(q.get("SenderCellNumber"), q.get("CellNumber"), q.get("MessageString"))
-        self.answer(400, "refused") if number is None else self.answer(200, str(number))
+        self.reply(store(q.get("SenderCellNumber"), q.get("CellNumber"), q.get("MessageString")))
 
     def do_POST(self):
         length = int(self.headers.get("Content-Length", 0))
         f = {k: v[0] for k, v in parse_qs(self.rfile.read(length).decode("utf-8")).items()}
         if not urlsplit(self.path).path.endswith("/Messages.json"):
-            number = store(f.get("from"), f.get("to"), f.get("text"))
-            return self.answer(400, "refused") if number is None else self.answer(200, str(number))
+            return self.reply(store(f.get("from"), f.get("to"), f.get("text")))
         number = store(f.get("From"), f.get("To"), f.get("Body"))
         if number is None:
             return self.answer(400, '{"code": 21604, "message": "To, From and Body are required", "status": 400}', "application/json")
