@@ -33,7 +33,7 @@ namespace SysaNia
 
     public class SendClassTests : IClassFixture<GatewayFixture>
     {
-        const string Http = "http://localhost:8025";
+        static readonly string Http = "http://localhost:" + GatewayFixture.Port;
         readonly string outbox;
 
         public SendClassTests(GatewayFixture gateway) => outbox = Path.Combine(gateway.Folder, "outbox.jsonl");
@@ -79,7 +79,7 @@ namespace SysaNia
         [Fact]
         public void Supplier3PostsOverHttpsAndEndsWithTheProvidersNumber()
         {
-            Assert.Equal(Sent() + 1, Send(3, "localhost:8026", "+15550003", "Bulk & more"));
+            Assert.Equal(Sent() + 1, Send(3, "localhost:" + (GatewayFixture.Port + 1), "+15550003", "Bulk & more"));
             AssertLastSent("+15550003", "Bulk & more");
         }
 
