@@ -63,9 +63,9 @@ class Gateway(BaseHTTPRequestHandler):
         self.close_connection = False
 
 
-if not os.path.exists(CERT):
+if not os.path.exists(CERT):  # its own subject: Mono fails on two trusted certificates with one subject
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                    "-keyout", KEY, "-out", CERT, "-subj", "/CN=localhost",
+                    "-keyout", KEY, "-out", CERT, "-subj", "/CN=localhost/OU=" + os.urandom(8).hex(),
                     "-addext", "subjectAltName=DNS:localhost,DNS:api.twilio.com"], check=True)
 subprocess.run(["cert-sync", "--user", CERT], check=True, stdout=subprocess.DEVNULL)
 tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
