@@ -24,21 +24,21 @@ namespace SysaNia
         public static async System.Threading.Tasks.Task<int> HttpGetAsync()
         {
             // =============== get the connection details from the registry ==========================
-            RegistryKey kg = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32).OpenSubKey(@"Software\Norvarix\Kalut-Kfula\ZenmetorSys", true);
+            RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32).OpenSubKey(@"Software\Norvarix\Kalut-Kfula\ZenmetorSys", true);
             // Every value except Supplier must exist in the key; a missing one makes GetValue
             // return null and ToString throw.
-            string MainUrl = kg.GetValue("MainUrl").ToString();
-            string SiteUrl = kg.GetValue("SiteUrl").ToString();
-            string UserName = kg.GetValue("UserName").ToString();
-            string PassWord = kg.GetValue("PassWord").ToString();
-            string SenderCell = kg.GetValue("SenderCell").ToString();
-            string CellPhone = kg.GetValue("CellPhone").ToString();
-            string Message = kg.GetValue("Message").ToString();
-            string AccountNo = kg.GetValue("AccountNo").ToString();
+            string MainUrl = key.GetValue("MainUrl").ToString();
+            string SiteUrl = key.GetValue("SiteUrl").ToString();
+            string UserName = key.GetValue("UserName").ToString();
+            string PassWord = key.GetValue("PassWord").ToString();
+            string SenderCell = key.GetValue("SenderCell").ToString();
+            string CellPhone = key.GetValue("CellPhone").ToString();
+            string Message = key.GetValue("Message").ToString();
+            string AccountNo = key.GetValue("AccountNo").ToString();
             // A missing Supplier converts to 0, which matches no case, so the method returns 0
             // without sending.
-            int Supplier = Convert.ToInt32(kg.GetValue("Supplier"));
-            kg.Close();
+            int Supplier = Convert.ToInt32(key.GetValue("Supplier"));
+            key.Close();
             int returnint = 0;
 
             // =============== send the message ==========================

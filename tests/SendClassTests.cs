@@ -45,12 +45,12 @@ namespace SysaNia
         // Fills the key as the application that starts SendClass does, then runs the program.
         static int Send(int supplier, string mainUrl, string cellPhone, string message)
         {
-            using (RegistryKey kg = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32).CreateSubKey(@"Software\Norvarix\Kalut-Kfula\ZenmetorSys"))
+            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32).CreateSubKey(@"Software\Norvarix\Kalut-Kfula\ZenmetorSys"))
             {
                 string[] values = { "MainUrl", mainUrl, "SiteUrl", "/send", "UserName", "AC123", "PassWord", "token", "SenderCell", "+15550001", "CellPhone", cellPhone, "Message", message, "AccountNo", "42" };
                 for (int i = 0; i < values.Length; i += 2)
-                    kg.SetValue(values[i], values[i + 1]);
-                kg.SetValue("Supplier", supplier);
+                    key.SetValue(values[i], values[i + 1]);
+                key.SetValue("Supplier", supplier);
             }
             var start = new ProcessStartInfo("mono", "SendClass.exe") { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
             start.EnvironmentVariables["https_proxy"] = Http;
