@@ -14,14 +14,14 @@ namespace SysaNia
         {
             // The constructor never returns normally: it blocks on the send and ends the process
             // with the send's result as the exit code.
-            Environment.Exit(HttpGetAsync().GetAwaiter().GetResult());
+            Environment.Exit(SendAsync().GetAwaiter().GetResult());
         }
 
         /// <summary>
         /// Returns 0 unless the provider confirms the send; for suppliers 2 and 3 the provider's
         /// response body, parsed as an integer, becomes the exit code.
         /// </summary>
-        public static async System.Threading.Tasks.Task<int> HttpGetAsync()
+        public static async System.Threading.Tasks.Task<int> SendAsync()
         {
             // =============== get the connection details from the registry ==========================
             RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32).OpenSubKey(@"Software\Norvarix\Kalut-Kfula\ZenmetorSys", true);
