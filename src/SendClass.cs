@@ -55,8 +55,7 @@ namespace SysaNia
                         {
                             if (response.IsSuccessStatusCode)
                             {
-                                string apiResponse = await response.Content.ReadAsStringAsync();
-                                result_string = apiResponse;
+                                result_string = await response.Content.ReadAsStringAsync();
                             }
                         }
                     }
@@ -90,8 +89,7 @@ namespace SysaNia
                             {
                                 if (response.IsSuccessStatusCode)
                                 {
-                                    string apiResponse = await response.Content.ReadAsStringAsync();
-                                    result_string = apiResponse;
+                                    result_string = await response.Content.ReadAsStringAsync();
                                 }
                             }
                         }
@@ -106,12 +104,10 @@ namespace SysaNia
                     var authToken = PassWord;
                     System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;    // Twilio insists on TLS1.2
                     TwilioClient.Init(accountSid, authToken);
-                    string result = Message;
-                    var senderphonenumber = new PhoneNumber(SenderCell);
                     var message = Twilio.Rest.Api.V2010.Account.MessageResource.CreateAsync(
                         to: new PhoneNumber(CellPhone),
-                        from: senderphonenumber,
-                        body: result);
+                        from: new PhoneNumber(SenderCell),
+                        body: Message);
 
                     // Result blocks until the Twilio call completes; only a "queued" status counts
                     // as success, any other status leaves 0.
